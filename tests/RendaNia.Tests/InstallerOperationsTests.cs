@@ -9,13 +9,6 @@ namespace RendaNia.Tests
 {
     public class InstallerOperationsTests : InstallerTest
     {
-        internal static void WritePayload(string path)
-        {
-            using (var payload = typeof(InstallerOperations).Assembly.GetManifestResourceStream("RendaNia.Payload.exe"))
-            using (var output = File.Create(path))
-                payload.CopyTo(output);
-        }
-
         [Fact]
         public void ProvisioningAndPairingRunThroughTheInstalledApplication()
         {

@@ -54,6 +54,13 @@ namespace RendaNia.Tests
             });
         }
 
+        protected static void WritePayload(string path)
+        {
+            using (var payload = typeof(InstallerOperations).Assembly.GetManifestResourceStream("RendaNia.Payload.exe"))
+            using (var output = File.Create(path))
+                payload.CopyTo(output);
+        }
+
         protected static int RunInstaller(string arguments)
         {
             var info = new ProcessStartInfo(typeof(InstallerOperations).Assembly.Location, arguments) { UseShellExecute = false };

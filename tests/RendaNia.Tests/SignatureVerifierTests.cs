@@ -7,7 +7,7 @@ namespace RendaNia.Tests
         [Fact]
         public void UnsignedPayloadIsRefused()
         {
-            InstallerOperationsTests.WritePayload("JalmeVia.exe");
+            WritePayload("JalmeVia.exe");
 
             Assert.False(SignatureVerifier.IsTrustedWithThumbprint("JalmeVia.exe", "A36ED5A5A86CF71267EFCA4F81FDE1C4FF5BB980"));
             Assert.False(SignatureVerifier.IsTrustedAndPublishedBy("JalmeVia.exe", "WireGuard LLC"));
