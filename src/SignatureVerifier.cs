@@ -39,8 +39,9 @@ namespace RendaNia
 
         private static bool IsTrusted(string path)
         {
-            var fileInfo = new WinTrustFileInfo { StructSize = (uint)Marshal.SizeOf(typeof(WinTrustFileInfo)), FilePath = path };
-            var filePointer = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(WinTrustFileInfo)));
+            var fileInfoSize = Marshal.SizeOf(typeof(WinTrustFileInfo));
+            var fileInfo = new WinTrustFileInfo { StructSize = (uint)fileInfoSize, FilePath = path };
+            var filePointer = Marshal.AllocHGlobal(fileInfoSize);
             try
             {
                 Marshal.StructureToPtr(fileInfo, filePointer, false);
