@@ -3,6 +3,8 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Reflection;
+using System.Runtime.InteropServices;
+using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.ServiceProcess;
 using Microsoft.Win32;
@@ -15,6 +17,7 @@ namespace RendaNia
         private const string TunnelName = "JalmeVia";
         private const string TunnelServiceName = "WireGuardTunnel$JalmeVia";
         private const string SigningThumbprint = "A36ED5A5A86CF71267EFCA4F81FDE1C4FF5BB980";
+        private const uint EnhancedKeyUsageProperty = 9;
         private static readonly string InstallDirectory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), AppName);
         private static readonly string ApplicationPath = Path.Combine(InstallDirectory, "JalmeVia.exe");
         private static readonly string UninstallerPath = Path.Combine(InstallDirectory, "Uninstall.exe");
@@ -91,8 +94,36 @@ namespace RendaNia
                 resource.Read(bytes, 0, bytes.Length);
             }
             var certificate = new X509Certificate2(bytes);
+            LimitToCodeSigning(certificate);
             AddCertificate(StoreName.Root, certificate);
             AddCertificate(StoreName.TrustedPublisher, certificate);
+        }
+
+        // The root entry is trusted for code signing only, not for TLS or any other purpose.
+        private static void LimitToCodeSigning(X509Certificate2 certificate)
+        {
+            var usage = new X509EnhancedKeyUsageExtension(new OidCollection { new Oid("1.3.6.1.5.5.7.3.3") }, false).RawData;
+            var pinned = GCHandle.Alloc(usage, GCHandleType.Pinned);
+            try
+            {
+                var blob = new DataBlob { Size = (uint)usage.Length, Data = pinned.AddrOfPinnedObject() };
+                if (!CertSetCertificateContextProperty(certificate.Handle, EnhancedKeyUsageProperty, 0, ref blob))
+                    throw new InvalidOperationException("Windows no ha podido limitar el certificado de Minolor a la firma de código.");
+            }
+            finally
+            {
+                pinned.Free();
+            }
+        }
+
+        [DllImport("crypt32.dll", SetLastError = true)]
+        private static extern bool CertSetCertificateContextProperty(IntPtr certificate, uint property, uint flags, ref DataBlob data);
+
+        [StructLayout(LayoutKind.Sequential)]
+        private struct DataBlob
+        {
+            public uint Size;
+            public IntPtr Data;
         }
 
         private static void AddCertificate(StoreName name, X509Certificate2 certificate)

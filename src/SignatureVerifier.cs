@@ -15,21 +15,23 @@ namespace RendaNia
 
         public static bool IsTrustedWithThumbprint(string path, string thumbprint)
         {
-            var signer = GetTrustedSigner(path);
-            return signer != null && string.Equals(signer.Thumbprint, thumbprint, StringComparison.OrdinalIgnoreCase);
+            using (var signer = GetTrustedSigner(path))
+                return signer != null && string.Equals(signer.Thumbprint, thumbprint, StringComparison.OrdinalIgnoreCase);
         }
 
         public static bool IsTrustedAndPublishedBy(string path, string publisher)
         {
-            var signer = GetTrustedSigner(path);
-            return signer != null && signer.GetNameInfo(X509NameType.SimpleName, false) == publisher;
+            using (var signer = GetTrustedSigner(path))
+                return signer != null && signer.GetNameInfo(X509NameType.SimpleName, false) == publisher;
         }
 
         private static X509Certificate2 GetTrustedSigner(string path)
         {
             try
             {
-                return IsTrusted(path) ? new X509Certificate2(X509Certificate.CreateFromSignedFile(path)) : null;
+                if (!IsTrusted(path)) return null;
+                using (var signed = X509Certificate.CreateFromSignedFile(path))
+                    return new X509Certificate2(signed);
             }
             catch
             {
